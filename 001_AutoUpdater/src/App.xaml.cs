@@ -1,0 +1,4 @@
+namespace AutoUpdater{
+     public partial class App : System.Windows.Application {
+     }
+}
