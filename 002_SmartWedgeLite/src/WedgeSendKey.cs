@@ -233,6 +233,7 @@ namespace SmartWedgeLite
                             if (b4 == ISCP_0x00)
                             {
                                 returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
+                                i++;
                             }
                         }
                         continue;

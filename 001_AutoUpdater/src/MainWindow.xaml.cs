@@ -1,0 +1,7 @@
+namespace AutoUpdater{
+     public partial class MainWindow : System.Windows.Window {
+          public MainWindow() {
+               InitializeComponent();
+          }
+     }
+}
