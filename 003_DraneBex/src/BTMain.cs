@@ -328,6 +328,8 @@ namespace DraneBex
             // The radio is chosen only after Load; the authenticator and listeners start only
             // after that.
             SelectRadio();
+            if (SelectedRadio == null) { m_WaitForStackThread = new Thread(WaitForStack); m_WaitForStackThread.Start(); }
+            if (!ThreadBluesoleilRefresh.IsAlive) { ThreadBluesoleilRefresh.IsBackground = true; ThreadBluesoleilRefresh.Start(); }
             BTAuthenticator.Start();
             BTServers.StartListening();
         }
@@ -422,7 +424,7 @@ namespace DraneBex
                 {
                     // break leaves the foreach, so a disconnected match ends the search. Server
                     // connections and unmatched names do nothing.
-                    if (d.Status != BTDeviceStatus.DeviceConnected) { break; }
+                    if (d.Status != BTDevStatus.Connected) { break; }
                     switch (d.ConnectionType)
                     {
                         case BTConnectionType.Client:
@@ -441,7 +443,7 @@ namespace DraneBex
             {
                 if (d.Address == Address)
                 {
-                    if (d.Status != BTDeviceStatus.DeviceConnected) 
+                    if (d.Status != BTDevStatus.Connected) 
                     {
                         // The wait cursor is reset before the message box because the request ends
                         // here.
@@ -533,7 +535,7 @@ namespace DraneBex
                 {
                     // This flag is what BluesoleilRefresh polls to decide whether to refresh the
                     // device list.
-                    if (s.API == wclBluetoothAPI.apiBlueSoleil) { m_RefreshBluesoleil = true; } else { m_RefreshBluesoleil = false; }
+                    if (s.API == wclBluetoothAPI.baBlueSoleil) { m_RefreshBluesoleil = true; } else { m_RefreshBluesoleil = false; }
                     SelectedRadio = s;
                     // Once a stack is found the wait thread is not needed. When called from that
                     // thread, this ends it.
