@@ -37,7 +37,7 @@ namespace wcl
         public wclServerState State { get; internal set; }
 
         /// <summary>
-        /// The linked device's address.
+        /// The address of the device linked now or last.
         /// </summary>
         public string Address
         {
@@ -101,12 +101,7 @@ namespace wcl
 
         void PeerClosed()
         {
-            lock (this)
-            {
-                m_Link = null;
-                m_Address = "";
-                m_DeviceName = "";
-            }
+            lock (this) { m_Link = null; }
             wclStack.Relisten(this);
             if (OnDisconnected != null) { OnDisconnected(this, EventArgs.Empty); }
         }
