@@ -683,8 +683,8 @@ namespace DraneBex
 
                             S = S.ToUpper();
                             // These are substring tests on the upper-cased text. The first branch
-                            // that matches picks the image, so branch order decides which image a
-                            // text with several model strings gets.
+                            // that matches picks the image, so longer model strings are tested
+                            // before the ones they contain ("1902G_BF" before "1902G").
                             if (S.IndexOf("GRANIT") != -1)
                             {
                                 if (S.IndexOf("1280I") != -1)
@@ -706,13 +706,13 @@ namespace DraneBex
                             }
                             else if (S.IndexOf("XENON") != -1)
                             {
-                                if (S.IndexOf("1902G") != -1)
-                                {
-                                    formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Xenon_1902g;
-                                }
-                                else if (S.IndexOf("1902G_BF") != -1)
+                                if (S.IndexOf("1902G_BF") != -1)
                                 {
                                     formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Xenon_1902g_bf;
+                                }
+                                else if (S.IndexOf("1902G") != -1)
+                                {
+                                    formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Xenon_1902g;
                                 }
                                 else if (S.IndexOf("1902H") != -1)
                                 {
@@ -729,13 +729,13 @@ namespace DraneBex
                             }
                             else if (S.IndexOf("VOYAGER") != -1)
                             {
-                                if (S.IndexOf("1202G") != -1)
-                                {
-                                    formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Voyager_1202g;
-                                }
-                                else if (S.IndexOf("1202G_BF") != -1)
+                                if (S.IndexOf("1202G_BF") != -1)
                                 {
                                     formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Voyager_1202g_bf;
+                                }
+                                else if (S.IndexOf("1202G") != -1)
+                                {
+                                    formV.pictureBoxDeviceImg.Image = Resources.scanner_type_Voyager_1202g;
                                 }
                                 else if (S.IndexOf("120") != -1)
                                 {

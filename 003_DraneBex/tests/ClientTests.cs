@@ -33,6 +33,30 @@ namespace DraneBex.Tests
         }
 
         [Fact]
+        public void LostLink_WithTheAlertAndNoAutoReconnect_IsShownAndStaysDown()
+        {
+            Scanner s = Scanner("(00:10:20:30:40:5B)", "Xenon 1902g");
+            Start(s);
+            BTMain.AddDevice(s.Address);
+            UntilListed(s, BTConnectionType.Client);
+            BTMain.bAlertIfConnectionIsLost = true;
+            BTMain.bAutoReconnect = false;
+            try
+            {
+                s.Drop();
+                string alert = CloseDialog((FormDisconnectionAlert f) => f.labelAlertMessage.Text);
+                Assert.Equal("Lost radio connection to Bluetooth scanner" + System.Environment.NewLine + "at MAC address 00:10:20:30:40:5B", alert);
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal(1, s.Accepted);
+            }
+            finally
+            {
+                BTMain.bAlertIfConnectionIsLost = false;
+                BTMain.bAutoReconnect = true;
+            }
+        }
+
+        [Fact]
         public void AddDevice_UnpairedScanner_PairsWithTheHostsPin()
         {
             Scanner s = Scanner("(00:10:20:30:40:52)", "SF61B 0016A4", 7936, false, "1234");
