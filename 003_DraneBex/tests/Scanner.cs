@@ -160,13 +160,14 @@ namespace DraneBex.Tests
         /// </summary>
         public void Drop()
         {
-            lock (m_Received) { if (m_Link != null) { m_Link.Close(); m_Link = null; } }
+            WaitLinked();
+            lock (m_Received) { m_Link.Close(); m_Link = null; }
         }
 
         public void Dispose()
         {
             m_Listener.Stop();
-            Drop();
+            lock (m_Received) { if (m_Link != null) { m_Link.Close(); m_Link = null; } }
         }
 
         #endregion
