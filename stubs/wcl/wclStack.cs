@@ -67,19 +67,31 @@ namespace wcl
 
         /// <summary>
         /// The file's lines without comments and blank lines, each split into words. No variable
-        /// or no file gives no lines.
+        /// or no file gives no lines. The file is read without locking it, so that it can be
+        /// edited while the radio is in use.
         /// </summary>
         static List<string[]> ReadLines()
         {
             List<string[]> lines = new List<string[]>();
             string path = Environment.GetEnvironmentVariable("WCL_RADIO");
-            if (String.IsNullOrEmpty(path) || !File.Exists(path)) { return lines; }
-            foreach (string raw in File.ReadAllLines(path))
+            string[] raws;
+            try
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    raws = reader.ReadToEnd().Split('\n');
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ArgumentException || e is UnauthorizedAccessException)
+            {
+                return lines;
+            }
+            foreach (string raw in raws)
             {
                 string line = raw;
                 int comment = line.IndexOf('#');
                 if (comment >= 0) { line = line.Substring(0, comment); }
-                string[] words = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = line.Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length > 0) { lines.Add(words); }
             }
             return lines;
@@ -99,11 +111,12 @@ namespace wcl
         {
             List<wclBluetoothRadio> radios = new List<wclBluetoothRadio>();
             if (!Loaded) { return radios; }
+            wclBluetoothAPI api;
             foreach (string[] words in ReadLines())
             {
-                if (words[0] == "radio" && words.Length >= 3)
+                if (words[0] == "radio" && words.Length >= 3 && Enum.TryParse(words[1], out api))
                 {
-                    radios.Add(new wclBluetoothRadio((wclBluetoothAPI)Enum.Parse(typeof(wclBluetoothAPI), words[1]), Reported(words[2])));
+                    radios.Add(new wclBluetoothRadio(api, Reported(words[2])));
                 }
             }
             return radios;
