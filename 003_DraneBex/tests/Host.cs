@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,12 +35,22 @@ namespace DraneBex.Tests
         readonly List<Scanner> m_Scanners = new List<Scanner>();
         #endregion
 
+        [DllImport("libX11.so.6")]
+        static extern IntPtr XOpenDisplay(IntPtr name);
+
+        /// <summary>
+        /// A connection to the X server, held while the tests run.
+        /// </summary>
+        static readonly IntPtr m_Display;
+
         /// <summary>
         /// WinForms starts up on the test thread, before the library opens dialogs on its own
-        /// threads.
+        /// threads, once the X server takes connections: WinForms tries only once.
         /// </summary>
         static Host()
         {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while ((m_Display = XOpenDisplay(IntPtr.Zero)) == IntPtr.Zero && DateTime.Now < end) { Thread.Sleep(200); }
             using (Form warmUp = new Form())
             {
                 warmUp.CreateControl();
