@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -198,11 +197,6 @@ namespace DraneBex.Tests
                 Until(() => IndexOf(m_Received, pattern, from) >= 0, Encoding.ASCII.GetString(pattern) + " from the host");
                 return m_Received.ToArray();
             }
-        }
-
-        public int ReceivedCount
-        {
-            get { lock (m_Received) { return m_Received.Count; } }
         }
 
         void Until(Func<bool> done, string what)

@@ -193,9 +193,10 @@ namespace wcl
         /// </summary>
         internal static wclDeviceEntry Device(string address)
         {
+            string reported = Reported(address);
             foreach (wclDeviceEntry entry in Devices())
             {
-                if (entry.Address == Reported(address)) { return entry; }
+                if (entry.Address == reported) { return entry; }
             }
             return null;
         }
@@ -341,13 +342,12 @@ namespace wcl
         /// <summary>
         /// Puts a server whose link ended back to listening, while the listener is open.
         /// </summary>
-        internal static bool Relisten(wclServer server)
+        internal static void Relisten(wclServer server)
         {
             lock (Lock)
             {
                 bool listening = m_Listener != null && m_Servers.Contains(server);
                 server.State = listening ? wclServerState.ssListening : wclServerState.ssClosed;
-                return listening;
             }
         }
 
