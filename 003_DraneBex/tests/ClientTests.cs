@@ -37,8 +37,7 @@ namespace DraneBex.Tests
         {
             Scanner s = Scanner("(00:10:20:30:40:5B)", "Xenon 1902g");
             Start(s);
-            BTMain.AddDevice(s.Address);
-            UntilListed(s, BTConnectionType.Client);
+            Client(s);
             BTMain.bAlertIfConnectionIsLost = true;
             BTMain.bAutoReconnect = false;
             try

@@ -17,20 +17,6 @@ namespace DraneBex.Tests
             return Encoding.ASCII.GetBytes(s);
         }
 
-        Scanner Client(Scanner s)
-        {
-            BTMain.AddDevice(s.Address);
-            UntilListed(s, BTConnectionType.Client);
-            return s;
-        }
-
-        Scanner Server(Scanner s)
-        {
-            s.Dial(ListenPort);
-            UntilListed(s, BTConnectionType.Server);
-            return s;
-        }
-
         [Fact]
         public void Write_ReachesClientsAndServers()
         {

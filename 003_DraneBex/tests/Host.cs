@@ -156,6 +156,24 @@ namespace DraneBex.Tests
                 s.Name + " listed as connected " + type);
         }
 
+        /// <summary>
+        /// The host connects to the scanner as client, and waits until it is listed.
+        /// </summary>
+        internal static void Client(Scanner s)
+        {
+            BTMain.AddDevice(s.Address);
+            UntilListed(s, BTConnectionType.Client);
+        }
+
+        /// <summary>
+        /// The scanner links in to the host, and the host waits until it is listed as server.
+        /// </summary>
+        internal void Server(Scanner s)
+        {
+            s.Dial(ListenPort);
+            UntilListed(s, BTConnectionType.Server);
+        }
+
         internal bool HasError(string text)
         {
             lock (Errors) { return Errors.Any(e => e.Contains(text)); }

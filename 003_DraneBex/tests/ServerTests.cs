@@ -18,8 +18,7 @@ namespace DraneBex.Tests
         {
             Scanner s = Scanner("(00:10:20:30:42:00)", "SF61B 0016A4", 7936);
             Start(s);
-            s.Dial(ListenPort);
-            UntilListed(s, BTConnectionType.Server);
+            Server(s);
             Assert.Equal("SF61B 0016A4", BTMain.GetBTDeviceList().Single(d => d.Address == s.Address).Name);
 
             byte[] scan = Encoding.ASCII.GetBytes("ABC-42\r");
@@ -65,11 +64,9 @@ namespace DraneBex.Tests
             Scanner ssp = Scanner("(00:10:20:30:42:04)", "SF61B 0016A4", 7936, false, null);
             PinAnswer = "4321";
             Start(pin, ssp);
-            pin.Dial(ListenPort);
-            UntilListed(pin, BTConnectionType.Server);
+            Server(pin);
             Assert.Contains(pin.Address, PinRequests);
-            ssp.Dial(ListenPort);
-            UntilListed(ssp, BTConnectionType.Server);
+            Server(ssp);
         }
 
         [Fact]

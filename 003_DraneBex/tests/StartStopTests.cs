@@ -19,8 +19,7 @@ namespace DraneBex.Tests
             Assert.Contains("WidComm (00:1A:7D:DA:71:14)", Stacks);
             for (int i = 0; i < 7; i++)
             {
-                scanners[i].Dial(ListenPort);
-                UntilListed(scanners[i], BTConnectionType.Server);
+                Server(scanners[i]);
             }
             scanners[7].Dial(ListenPort);
             scanners[7].WaitUnlinked();
@@ -68,8 +67,7 @@ namespace DraneBex.Tests
 
             File.AppendAllText(RadioFile, "radio baToshiba (00:1A:7D:DA:71:16)\n");
             Until(() => Stacks.Contains("Toshiba (00:1A:7D:DA:71:16)"), "the new stack");
-            s.Dial(ListenPort);
-            UntilListed(s, BTConnectionType.Server);
+            Server(s);
         }
     }
 }
