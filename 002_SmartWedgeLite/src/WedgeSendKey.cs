@@ -164,11 +164,17 @@ namespace SmartWedgeLite
                 {
                     // A prefix byte followed by 0x81 or 0xFF emits that second byte literally. Any
                     // other following byte is a key code. Both forms consume two bytes, so FF 01
-                    // becomes "{ENTER}".
+                    // becomes "{ENTER}". A key code that is a reserved character was wrapped as
+                    // "{c}" above: c is the key code, and the braces are consumed with it.
                     case ISCP_0x81:
                         if (InputBytes.Length > i + 1)
                         {
                             byte b3 = InputBytes[i + 1];
+                            if (b3 == '{')
+                            {
+                                b3 = InputBytes[i + 2];
+                                i += 2;
+                            }
                             switch (b3)
                             {
                                 case ISCP_0x81:
@@ -183,7 +189,7 @@ namespace SmartWedgeLite
                         }
                         continue;
                     // 8D 8D emits a literal 0x8D. Otherwise each following byte is treated as a
-                    // key code until the closing 0x8D.
+                    // key code until the closing 0x8D or the end of the data.
                     case ISCP_0x8D:
                         if (InputBytes.Length > i + 1)
                         {
@@ -194,7 +200,7 @@ namespace SmartWedgeLite
                                 {
                                     returnstring += ProcessSpecialChar(b2);
                                     i++;
-                                    b2 = InputBytes[i + 1];
+                                    b2 = InputBytes.Length > i + 1 ? InputBytes[i + 1] : ISCP_0x8D;
                                 }
                             }
                             else
@@ -243,6 +249,11 @@ namespace SmartWedgeLite
                         if (InputBytes.Length > i + 1)
                         {
                             byte b6 = InputBytes[i + 1];
+                            if (b6 == '{')
+                            {
+                                b6 = InputBytes[i + 2];
+                                i += 2;
+                            }
                             switch (b6)
                             {
                                 case ISCP_0x81:

@@ -83,6 +83,7 @@ namespace SmartWedgeLite.Tests
             Assert.Equal("x{TAB}", Convert("x", 0x81, 0x08));
             Assert.Equal("\u0081\u00ff", Convert(0x81, 0x81, 0xFF, 0xFF));
             Assert.Equal("{F12}{DEL}", Convert(0xFF, 35, 0xFF, 0x00));
+            Assert.Equal("{F14}+{F5}", Convert(0xFF, 37, 0x81, 40));
         }
 
         [Fact]
@@ -112,6 +113,7 @@ namespace SmartWedgeLite.Tests
         {
             Assert.Equal("{ENTER}{TAB}c", Convert(0x8D, 0x01, 0x08, 0x8D, "c"));
             Assert.Equal("\u008dc", Convert(0x8D, 0x8D, "c"));
+            Assert.Equal("a{ENTER}{TAB}", Convert("a", 0x8D, 0x01, 0x08));
         }
 
         [Fact]
