@@ -32,6 +32,9 @@ namespace DraneBex
             {
                 m_wclAuthenticator.Close();
             }
+            // Start attaches them again.
+            m_wclAuthenticator.OnAuthenticationRequest -= wclAuthenticator_OnAuthenticationRequest;
+            m_wclAuthenticator.OnPINRequest -= wclAuthenticator_OnPINRequest;
         }
 
         public static void ReInit()

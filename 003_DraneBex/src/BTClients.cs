@@ -199,9 +199,10 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         // The reply is judged after each 1 s poll, two polls at most. The push is
-                        // reported as successful as soon as a poll finds no 0x15 byte in the
-                        // buffer. The warning appears only if that byte is present on both polls.
-                        if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), positiveAck) == false)
+                        // reported as successful as soon as a poll finds a reply with no 0x15 byte
+                        // in the buffer. The warning appears if no such reply comes on either poll.
+                        byte[] received = ProtocolBufferCopy();
+                        if (received.Length > 0 && ISCP.ByteContains(received, positiveAck) == false)
                         {
                             RedirectData(client, true);
                             MessageBox.Show("Your EZConfig settings were successfuly pushed to the scanner.", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -262,7 +263,7 @@ namespace DraneBex
                             // reply is treated the same as success.
                             Thread.Sleep(500);
                             byte[] responseP = new byte[] { 0x42, 0x45, 0x4C, 0x42, 0x45, 0x50 }; // BELBEP
-                            if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), responseP) == true)
+                            if (ISCP.ByteContains(ProtocolBufferCopy(), responseP) == true)
                             {
                                 break;
                             }
@@ -360,21 +361,22 @@ namespace DraneBex
                         Thread.Sleep(250);
                         // response begins with 'S' '0' '<char 196>'
                         byte[] responseP = new byte[] { 0x53, 0x30, 0xC4 };// S0<0xC4 decimal 196>
-                        if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), responseP) == true)
+                        byte[] received = ProtocolBufferCopy();
+                        if (ISCP.ByteContains(received, responseP) == true)
                         {
-                            if (m_ProtocolBuffer.ToArray()[m_ProtocolBuffer.ToArray().Length-1] == 0x03)
+                            if (received[received.Length-1] == 0x03)
                             {
                                 string data = "[could not interpret scanner response]";
-                                for (int b = 0; b < m_ProtocolBuffer.ToArray().Length ; b++)
+                                for (int b = 0; b < received.Length ; b++)
                                 {
-                                    if (m_ProtocolBuffer.ToArray()[b] == (byte)0x00)
+                                    if (received[b] == (byte)0x00)
                                     {
-                                        m_ProtocolBuffer.ToArray()[b] = (byte)0x20;
+                                        received[b] = (byte)0x20;
                                     }
                                 }
                                 // Drops 9 bytes at each end. Example: a 40-byte reply yields the
                                 // 22 characters at offsets 9-30.
-                                data = System.Text.Encoding.ASCII.GetString(m_ProtocolBuffer.ToArray(), 9, m_ProtocolBuffer.ToArray().Length - 18);
+                                data = System.Text.Encoding.ASCII.GetString(received, 9, received.Length - 18);
 
                                 // Restored before the dialog, so scans flow to DataReceived again
                                 // while it is open.
@@ -418,6 +420,8 @@ namespace DraneBex
                             }
                         }
                     }
+                    // no complete answer: scanned data go to DataReceived again
+                    RedirectData(client, true);
                 }
             }
             // we return here if there is no answer instead of ignoring
@@ -454,10 +458,11 @@ namespace DraneBex
                         hex += ackArray[i].ToString("X2") + " ";
                     }
                     BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
+                    // Emptied before the write, so a quick reply is kept.
+                    lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
                     client.Write(ackArray, (uint)ackArray.Length);
 
                     // now wait for scanner to respond positive ack, if no response, ignore
-                    m_ProtocolBuffer.Clear();
                     for (int t = 0; t < 500; t += 100)
                     {
                         Thread.Sleep(100);
@@ -466,7 +471,8 @@ namespace DraneBex
                         // A reply counts only when the marker is present and the last buffered
                         // byte is 0x03. A frame still arriving is polled again on the next 100 ms
                         // tick, five ticks or 0.5 s in all.
-                        if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), responsePositiveAck) == true && m_ProtocolBuffer.ToArray()[m_ProtocolBuffer.ToArray().Length - 1] == 0x03)
+                        byte[] received = ProtocolBufferCopy();
+                        if (ISCP.ByteContains(received, responsePositiveAck) == true && received[received.Length - 1] == 0x03)
                         {
                             // The reply frame is acknowledged before the next command is sent.
                             ackArray = ISCP.BuildFrameLL(ISCP.LL_Ack);
@@ -477,21 +483,21 @@ namespace DraneBex
                             }
                             client.Write(ackArray, (uint)ackArray.Length);
 
-                            int search = SearchP(m_ProtocolBuffer.ToArray(), responsePositiveAck);
+                            int search = SearchP(received, responsePositiveAck);
 
                             // SearchP returns 0 for a match at the very start, which is treated
                             // here as not found, so the marker must have at least one byte ahead
                             // of it.
-                            if (search > 0 && m_ProtocolBuffer.ToArray().Length > 20) // HARDCODED AGAIN !! 
+                            if (search > 0 && received.Length > 20) // HARDCODED AGAIN !! 
                             {
                                 // Skips a 12-byte head and drops the last 4 bytes. Example: a
                                 // 30-byte buffer yields the 14 characters at offsets 12-25. The
                                 // length test above keeps the count at 5 or more.
-                                data = System.Text.Encoding.ASCII.GetString(m_ProtocolBuffer.ToArray(), 12, m_ProtocolBuffer.ToArray().Length - 16); //HARDCODED
+                                data = System.Text.Encoding.ASCII.GetString(received, 12, received.Length - 16); //HARDCODED
                             }
 
                             // Emptied so the battery reply is searched in a fresh buffer.
-                            m_ProtocolBuffer.Clear();
+                            lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
                             break;
                         }
                     }
@@ -516,7 +522,8 @@ namespace DraneBex
                         // battery widgets below are always shown. With no usable reply, intV stays
                         // 0 and the bar is red.
                         dataB = "[not supported]";
-                        if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), responseP) == true  && m_ProtocolBuffer.ToArray().Length > 9 && m_ProtocolBuffer.ToArray()[m_ProtocolBuffer.ToArray().Length - 1] == 0x03)
+                        byte[] received = ProtocolBufferCopy();
+                        if (ISCP.ByteContains(received, responseP) == true  && received.Length > 9 && received[received.Length - 1] == 0x03)
                         {
                             // we sent the ack
                             ackArray = ISCP.BuildFrameLL(ISCP.LL_Ack);
@@ -527,14 +534,14 @@ namespace DraneBex
                             }
                             client.Write(ackArray, (uint)ackArray.Length);
 
-                            int search = SearchP(m_ProtocolBuffer.ToArray(), responseP);
+                            int search = SearchP(received, responseP);
 
-                            if (search > 0 && m_ProtocolBuffer.ToArray().Length > 9) // HARDCODED !!
+                            if (search > 0 && received.Length > 10) // HARDCODED !!
                             {
                                 // The battery level is the raw byte at offset 10, in the range
                                 // 0-255. The bar value is clamped to 100, while the text shows the
                                 // raw number.
-                                intV = m_ProtocolBuffer.ToArray()[10];
+                                intV = received[10];
                                 dataB = intV.ToString() + " %";
                                 break;
                             }
@@ -668,11 +675,12 @@ namespace DraneBex
                         // otherwise the data feed is restored and no dialog is shown.
                         Thread.Sleep(1000);
                         byte[] response300 = new byte[] { 0x52, 0x45, 0x56, 0x49, 0x4E, 0x46 }; // REVINF<FOR 301 SCANNERS
-                        if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), response300) == true)
+                        byte[] received = ProtocolBufferCopy();
+                        if (ISCP.ByteContains(received, response300) == true)
                         {
                             // The whole buffer is decoded, echo included, and bytes above 0x7F
                             // become '?'.
-                            string data = System.Text.Encoding.ASCII.GetString(m_ProtocolBuffer.ToArray());
+                            string data = System.Text.Encoding.ASCII.GetString(received);
 
                             // now pop up results
                             FormFwVersions formV = null;
@@ -804,7 +812,7 @@ namespace DraneBex
                             BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                             // Cleared before sending so the REVINF reply still in the buffer
                             // cannot satisfy the ACK search for P_INFO.
-                            m_ProtocolBuffer.Clear();
+                            lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
                             client.Write(ackArray, (uint)ackArray.Length);
 
                             // now wait for scanner to respond,  if no response, ignore
@@ -812,9 +820,10 @@ namespace DraneBex
                             {
                                 Thread.Sleep(1000);
                                 byte[] response300p = { 0x06, 0x2E};// <ACK>.
-                                if (ISCP.ByteContains(m_ProtocolBuffer.ToArray(), response300p)) // it's an ACK for .* command
+                                received = ProtocolBufferCopy();
+                                if (ISCP.ByteContains(received, response300p)) // it's an ACK for .* command
                                 {
-                                    data = System.Text.Encoding.ASCII.GetString(m_ProtocolBuffer.ToArray());
+                                    data = System.Text.Encoding.ASCII.GetString(received);
                                     S = ReplaceNonPrintableCharacters(data, ' ');
                                     S = S.Replace("P_INFO", "");
                                     S = S.Replace(" .", "");
@@ -1123,7 +1132,7 @@ namespace DraneBex
             // buffer, never both. Removing a handler that is not attached does nothing. Two
             // 'false' calls in a row attach ProtocolOnDataGesture twice, and each chunk is then
             // buffered twice, so each 'false' call needs its 'true' call before the next one.
-            m_ProtocolBuffer.Clear();
+            lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
             if (tostandard == true)
             {
                 client.OnData += new wclDataEventHandler(wclClient_OnData);
@@ -1147,9 +1156,9 @@ namespace DraneBex
         private static void ProtocolOnDataGesture(object sender, wclDataEventArgs e)
         {
             // One buffer serves every client: whichever client is redirected fills it, and it
-            // grows until RedirectData or a caller clears it. Readers poll it through ToArray(),
-            // which takes a copy at that moment.
-            m_ProtocolBuffer.AddRange(e.Data);
+            // grows until RedirectData or a caller clears it. Readers poll it through
+            // ProtocolBufferCopy(), which takes a copy at that moment. Every access locks it.
+            lock (m_ProtocolBuffer) { m_ProtocolBuffer.AddRange(e.Data); }
 
             string hex = "";
             for (int i = 0; i < e.Data.Length; i++)
@@ -1158,6 +1167,15 @@ namespace DraneBex
             }
 
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
+        }
+
+        /// <summary>
+        /// A copy of the shared buffer, taken under its lock while the data event thread may be
+        /// filling it. Each poll reads one copy, so its tests and its reads agree.
+        /// </summary>
+        private static byte[] ProtocolBufferCopy()
+        {
+            lock (m_ProtocolBuffer) { return m_ProtocolBuffer.ToArray(); }
         }
 
         private static string ReplaceNonPrintableCharacters(string s, char replaceWith)

@@ -17,10 +17,11 @@ namespace DraneBex
 
         internal static void InitDiscovery()
         {          
+            // Detached first, so that each Start leaves the handler attached once.
+            m_SlowDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
+            m_QuickDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
             m_SlowDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
-            // Both objects use the same handler, which tells them apart by sender. Calling
-            // InitDiscovery more than once would attach the handler again and double every
-            // completion.
+            // Both objects use the same handler, which tells them apart by sender.
             m_QuickDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);                     
         }
 

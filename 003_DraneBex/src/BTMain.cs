@@ -198,11 +198,13 @@ namespace DraneBex
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                // A missing key path or any exception gives an empty string. A missing value under
-                // an existing key gives null.
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    // A missing key path or any exception gives an empty string. A missing value
+                    // under an existing key gives null.
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -247,8 +249,8 @@ namespace DraneBex
 
         /// <summary>
         /// in_or_out true writes "&gt;" (data out) and false writes "&lt;" (data in), matching the
-        /// legend in the header. Only a zero length is checked; the whole inbuffer is dumped
-        /// whatever length says.
+        /// legend in the header. Only a zero length is checked; the first length bytes of inbuffer
+        /// are dumped.
         /// </summary>
         public static void WriteToLogFile(bool in_or_out, byte[] inbuffer, int length)
         {
@@ -262,7 +264,7 @@ namespace DraneBex
             using (StreamWriter outLogFile = File.AppendText(LogFilepath))
             {
                 // Example: bytes 0x16 0x4D give "16-4D" and then "16 4D".
-                string c = BitConverter.ToString(inbuffer).Replace("-", " ");
+                string c = BitConverter.ToString(inbuffer, 0, length).Replace("-", " ");
                 Array.Clear(outlbuf, 0, length);
                 outlbuf = Encoding.Default.GetBytes(c);
                 l.AddRange(outlbuf);
@@ -282,8 +284,8 @@ namespace DraneBex
 
         /// <summary>
         /// Pairs CommandName and CurrentValue elements by document order into one string. Example:
-        /// A/1 and B/2 give "A1;B2", with no trailing ';'. An empty path or a missing file leaves
-        /// the previous list in place.
+        /// A/1 and B/2 give "A1;B2", with no trailing ';'. A file with neither element gives an empty
+        /// list. An empty path or a missing file leaves the previous list in place.
         /// </summary>
         public static void ParseEZConfigFile(string EZConfigFile)
         {
@@ -306,7 +308,7 @@ namespace DraneBex
             {
                 tempString += CommandName[i].InnerText + Value[i].InnerText + ";";
             }
-            tempString += CommandName[CommandName.Count - 1].InnerText + Value[CommandName.Count - 1].InnerText;
+            if (CommandName.Count > 0) { tempString += CommandName[CommandName.Count - 1].InnerText + Value[CommandName.Count - 1].InnerText; }
             // Quotes are backslash-escaped, e.g. a"b'c becomes a\"b\'c.
             tempString = tempString.Replace("\"", "\\\"").Replace("'", "\\'");
             EZConfigCmdList = tempString;

@@ -21,6 +21,7 @@ namespace DraneBex
         /// <summary>
         /// One buffer for all seven servers. It only fills while a server is redirected, and
         /// nothing separates bytes by address, so two exchanges running at once would share it.
+        /// It is filled on the data event thread and read on the workers': every access locks it.
         /// </summary>
         static List<byte> m_DisconnectBuffer = new List<byte>();
 
@@ -56,8 +57,9 @@ namespace DraneBex
             for (int channel = 0; channel < 7; channel++)
             if (m_ServerList[channel] != null)
             {
-                    // This only drops the references. ReInit then relies on StartListening to
-                    // build new servers.
+                    // Each server is closed, with its link, before its reference is dropped.
+                    // ReInit then relies on StartListening to build new servers.
+                    m_ServerList[channel].Close();
                     m_ServerList[channel] = null;
             }
         }
@@ -181,7 +183,8 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         j += 1000;
-                        if (m_DisconnectBuffer.Count > 0 && !ISCP.ByteContains(m_DisconnectBuffer.ToArray(), nak))
+                        byte[] received = DisconnectBufferCopy();
+                        if (received.Length > 0 && !ISCP.ByteContains(received, nak))
                         {
                             // clean up
                             RedirectData(server, true);
@@ -309,18 +312,19 @@ namespace DraneBex
                         Thread.Sleep(250);
                         j += 250;
                         byte[] STR_Ok = new byte[] { 83, 48, 196 };
-                        if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), STR_Ok))
-                            if (m_DisconnectBuffer.ToArray()[m_DisconnectBuffer.ToArray().Length-1] == 3)
+                        byte[] received = DisconnectBufferCopy();
+                        if (ISCP.ByteContains(received, STR_Ok))
+                            if (received[received.Length-1] == 3)
                             {
                                 string versionString = "[could not interpret scanner response]";
 
-                                for (byte c = 0; c < m_DisconnectBuffer.ToArray().Length; c++)
-                                    if (m_DisconnectBuffer.ToArray()[c] == 0)
-                                        m_DisconnectBuffer.ToArray()[c] = 32;
+                                for (int c = 0; c < received.Length; c++)
+                                    if (received[c] == 0)
+                                        received[c] = 32;
 
                                  // Drops 9 leading and 9 trailing bytes. A 30-byte reply gives 12
                                  // characters from index 9.
-                                 versionString = System.Text.Encoding.ASCII.GetString(m_DisconnectBuffer.ToArray(), 9, m_DisconnectBuffer.ToArray().Length-18);
+                                 versionString = System.Text.Encoding.ASCII.GetString(received, 9, received.Length-18);
 
                                 // clear up
                                 RedirectData(server, true);
@@ -351,6 +355,8 @@ namespace DraneBex
                                 return;
                             }
                     }
+                    // no complete reply: re-install standard data handler
+                    RedirectData(server, true);
                 }
             // Reached when no slot matches or the reply never arrives. The wait cursor is cleared
             // on both paths.
@@ -379,20 +385,21 @@ namespace DraneBex
                         BT_Log_entry += command[i].ToString("X2") + " ";
                     BTMain.WriteToLogFile(true, command, command.Length);
 
+                    // Cleared before the write, so only bytes arriving from here on, the reply
+                    // among them, can satisfy the match.
+                    lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
                     // push 
                     server.Write(command, (UInt32)command.Length);
                         int j = 0;
-                        // Cleared after the write, so only bytes arriving from here on can satisfy
-                        // the match.
-                        m_DisconnectBuffer.Clear();
                        // receive response
                         while (j < 500)
                         {
                             Thread.Sleep(100);
                             j += 100;
                             byte[] STR_Ok = new byte[]{83,48,196};
-                            if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), STR_Ok) &&
-                                m_DisconnectBuffer.ToArray()[m_DisconnectBuffer.ToArray().Length - 1] == 3)
+                            byte[] received = DisconnectBufferCopy();
+                            if (ISCP.ByteContains(received, STR_Ok) &&
+                                received[received.Length - 1] == 3)
                             {
                                 // must acknowledge before it gets more messages
                                 byte[] ack = ISCP.BuildFrameLL(ISCP.LL_Ack);
@@ -402,16 +409,16 @@ namespace DraneBex
 
                                 server.Write(ack, (UInt32)ack.Length);
 
-                                int offset = SearchP(m_DisconnectBuffer.ToArray(), STR_Ok);
+                                int offset = SearchP(received, STR_Ok);
                                 // A match at offset 0 is not accepted. The text runs from index 12
                                 // and leaves out the last 4 bytes, so a 40-byte reply gives 24
                                 // characters.
-                                if (offset > 0 && m_DisconnectBuffer.ToArray().Length > (12 + 8))
-                                        fwVersionAndProducTypeString = System.Text.Encoding.ASCII.GetString(m_DisconnectBuffer.ToArray(), 12, m_DisconnectBuffer.ToArray().Length - 16);
+                                if (offset > 0 && received.Length > (12 + 8))
+                                        fwVersionAndProducTypeString = System.Text.Encoding.ASCII.GetString(received, 12, received.Length - 16);
 
                                 // Cleared so the battery reply is matched on its own and not
                                 // against the version reply.
-                                m_DisconnectBuffer.Clear();
+                                lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
                                 break;
                             }
                     }
@@ -435,8 +442,9 @@ namespace DraneBex
                             // start value never survives it.
                             BatteryLevelString = "[not supported]";
 
-                            if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), STR_Ok) && m_DisconnectBuffer.ToArray().Length > 9 &&
-                                m_DisconnectBuffer.ToArray()[m_DisconnectBuffer.ToArray().Length - 1] == 3)
+                            byte[] received = DisconnectBufferCopy();
+                            if (ISCP.ByteContains(received, STR_Ok) && received.Length > 9 &&
+                                received[received.Length - 1] == 3)
                             {
                                 // must acknowledge before it gets more messages
                                 byte[] ack = ISCP.BuildFrameLL(ISCP.LL_Ack);
@@ -446,12 +454,12 @@ namespace DraneBex
 
                                 server.Write(ack, (UInt32)ack.Length);
 
-                                int offset = SearchP(m_DisconnectBuffer.ToArray(), STR_Ok);
-                                if (offset > 0 && m_DisconnectBuffer.ToArray().Length > 9)
+                                int offset = SearchP(received, STR_Ok);
+                                if (offset > 0 && received.Length > 10)
                                 {
                                     // The byte at index 10 is shown as a percentage on a 0 to 100
                                     // bar.
-                                    batterylevel = (int)m_DisconnectBuffer.ToArray()[10];
+                                    batterylevel = (int)received[10];
                                     BatteryLevelString = batterylevel.ToString() + " %";
                                     break;
                                 }
@@ -554,9 +562,10 @@ namespace DraneBex
                         Thread.Sleep(1000);
                         j += 1000;
                         byte[] REVINF = new byte[] { 82, 69, 86, 73, 78, 70};
-                        if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), REVINF))
+                        byte[] received = DisconnectBufferCopy();
+                        if (ISCP.ByteContains(received, REVINF))
                         {
-                            string versionString = System.Text.Encoding.ASCII.GetString(m_DisconnectBuffer.ToArray());
+                            string versionString = System.Text.Encoding.ASCII.GetString(received);
 
                             // clear up
                             RedirectData(server, true);
@@ -622,6 +631,8 @@ namespace DraneBex
                             return;
                         }
                     }
+                    // no REVINF reply: clear up
+                    RedirectData(server, true);
                 }
                 Application.UseWaitCursor = false;
         }
@@ -700,7 +711,7 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         j += 1000;
-                        if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), M13_REBAUD))
+                        if (ISCP.ByteContains(DisconnectBufferCopy(), M13_REBAUD))
                         {
                             // clean up
                             RedirectData(server, true);
@@ -751,8 +762,9 @@ namespace DraneBex
                             // either value of the last BuildFrameHL flag.
                             byte[] expectedResultHL = ISCP.BuildFrameHL(ISCP.Result_Ok,curSeq, true);
                             byte[] expectedResultLL = ISCP.BuildFrameHL(ISCP.Result_Ok, curSeq, false);
-                            if (ISCP.ByteContains(m_DisconnectBuffer.ToArray(), expectedResultHL) ||
-                                ISCP.ByteContains(m_DisconnectBuffer.ToArray(), expectedResultLL))
+                            byte[] received = DisconnectBufferCopy();
+                            if (ISCP.ByteContains(received, expectedResultHL) ||
+                                ISCP.ByteContains(received, expectedResultLL))
                             {
                                 // must acknowledge before it gets more messages
                                 byte[] ack = ISCP.BuildFrameLL(ISCP.LL_Ack);
@@ -790,7 +802,7 @@ namespace DraneBex
         /// </summary>
         static void RedirectData(wclServer server, bool tostandard)
         {
-            m_DisconnectBuffer.Clear();
+            lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
             if (tostandard)
             {
                 server.OnData += new wclDataEventHandler(wclServer_OnData);
@@ -806,11 +818,20 @@ namespace DraneBex
         static void DisconnectOnDataGesture(object sender, wclDataEventArgs e)
         {
             // Every received packet is logged as incoming while a server is redirected.
-            m_DisconnectBuffer.AddRange(e.Data);
+            lock (m_DisconnectBuffer) { m_DisconnectBuffer.AddRange(e.Data); }
             string BT_Log_entry = "";
             for (int i = 0; i < e.Data.Length; i++)
-                BT_Log_entry += m_DisconnectBuffer[i].ToString("X2")+" ";
+                BT_Log_entry += e.Data[i].ToString("X2")+" ";
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
+        }
+
+        /// <summary>
+        /// A copy of the shared buffer, taken under its lock while the data event thread may be
+        /// filling it. Each poll reads one copy, so its tests and its reads agree.
+        /// </summary>
+        static byte[] DisconnectBufferCopy()
+        {
+            lock (m_DisconnectBuffer) { return m_DisconnectBuffer.ToArray(); }
         }
 
         /// <summary>

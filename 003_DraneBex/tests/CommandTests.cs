@@ -96,6 +96,47 @@ namespace DraneBex.Tests
         }
 
         [Fact]
+        public void PullFwVersion_Sf51WithNoAnswer_GivesTheScansBack()
+        {
+            byte[] versionOld = { 0x02, 0x53, 0x30, 0x44, 0x00, 0x03 };
+            Scanner c = Scanner("(00:10:20:30:44:60)", "SF51B 000FB3", 7936);
+            Scanner v = Scanner("(00:10:20:30:44:61)", "SF51B 000FB3", 7936);
+            Start(c, v);
+            Client(c);
+            Server(v);
+
+            BTMain.PullFwVersionfromDevice(c.Address);
+            BTMain.PullFwVersionfromDevice(v.Address);
+            c.WaitFor(versionOld);
+            v.WaitFor(versionOld);
+            // Each worker waits one second for the answer.
+            Thread.Sleep(1500);
+            c.Send(Ascii("from client\r"));
+            v.Send(Ascii("from server\r"));
+            Until(() => Scans.Count == 2, "both scans");
+        }
+
+        [Fact]
+        public void PullFwVersion_Sf61BatteryReplyWithoutTheLevel_IsNotSupported()
+        {
+            byte[] battery = { 0x02, 0x53, 0x30, 0x62, 0x03 };
+            byte[] noLevel = { 0x02, 0x53, 0x30, 0x42, 0, 0, 0, 0, 0, 0x03 };
+            Scanner c = Scanner("(00:10:20:30:44:70)", "SF61B 0016A4", 7936);
+            Scanner v = Scanner("(00:10:20:30:44:71)", "SF61B 0016A4", 7936);
+            c.OnCommand(battery, noLevel);
+            v.OnCommand(battery, noLevel);
+            Start(c, v);
+            Client(c);
+            Server(v);
+
+            foreach (Scanner s in new[] { c, v })
+            {
+                BTMain.PullFwVersionfromDevice(s.Address);
+                Assert.Equal("[not supported]", CloseDialog((FormFwVersions f) => f.textBoxBatteryChargeState.Text));
+            }
+        }
+
+        [Fact]
         public void PullFwVersion_DisconnectedScanner_GetsTheWarning()
         {
             Scanner s = Scanner("(00:10:20:30:44:40)", "Xenon 1902g");

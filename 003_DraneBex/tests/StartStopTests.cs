@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DraneBex.Tests
@@ -55,6 +56,50 @@ namespace DraneBex.Tests
             {
                 BTEvents.OnStackSelection -= pick;
             }
+        }
+
+        [Fact]
+        public void Restart_PairsAndDiscoversOnce()
+        {
+            int quickPasses = 0, slowPasses = 0;
+            BTEvents.DiscoveryCompleteEventHandler count = (devices, canrestart) =>
+            {
+                if (canrestart) { Interlocked.Increment(ref slowPasses); } else { Interlocked.Increment(ref quickPasses); }
+            };
+            Scanner s = Scanner("(00:10:20:30:41:20)", "SF61B 0016A4", 7936, false, "1234");
+            PinAnswer = "1234";
+            Start(s);
+            BTMain.Stop();
+            BTMain.Start();
+            Server(s);
+            Assert.Single(PinRequests);
+
+            BTEvents.OnDiscoveryComplete += count;
+            try
+            {
+                BTDiscovery.DiscoverDevices();
+                Until(() => slowPasses > 0, "the slow pass");
+            }
+            finally
+            {
+                BTEvents.OnDiscoveryComplete -= count;
+            }
+            Assert.Equal(1, quickPasses);
+        }
+
+        [Fact]
+        public void StackChange_ClosesTheServersAndListensAgain()
+        {
+            Scanner s = Scanner("(00:10:20:30:41:30)", "SF61B 0016A4", 7936);
+            Start(s);
+            Server(s);
+
+            File.AppendAllText(RadioFile, "radio baWidComm (00:1A:7D:DA:71:14)\n");
+            s.WaitUnlinked();
+            // The new servers listen once the radio is selected again.
+            Until(() => HasError("No bluetooth stack selected"), "the radio selected again");
+            Thread.Sleep(500);
+            Server(s);
         }
 
         [Fact]

@@ -80,8 +80,9 @@ namespace wcl
         /// <summary>
         /// Closes the link and the listening, and raises OnClosed.
         /// </summary>
-        internal void Close()
+        public void Close()
         {
+            wclStack.Unlisten(this);
             wclLink link;
             lock (this)
             {

@@ -351,6 +351,14 @@ namespace wcl
             }
         }
 
+        /// <summary>
+        /// Takes a closed server out of the ones that links in go to.
+        /// </summary>
+        internal static void Unlisten(wclServer server)
+        {
+            lock (Lock) { m_Servers.Remove(server); }
+        }
+
         static void StopListener()
         {
             if (m_Listener != null) { m_Listener.Stop(); m_Listener = null; }
