@@ -131,8 +131,7 @@ namespace SmartWedgeLite
                 newbytes.Add(b);
             }
 
-            byte[] array = (byte[])newbytes.ToArray(typeof(byte));
-            return array;
+            return (byte[])newbytes.ToArray(typeof(byte));
 
         }
         
@@ -153,8 +152,7 @@ namespace SmartWedgeLite
             // added.
             if (SWL.Default.UTF8) 
             {
-                returnstring = encoding.GetString(InputBytes);
-                return returnstring;
+                return encoding.GetString(InputBytes);
             }
 
             for (int i = 0; i < InputBytes.Length; i++)
@@ -169,20 +167,20 @@ namespace SmartWedgeLite
                     case ISCP_0x81:
                         if (InputBytes.Length > i + 1)
                         {
-                            byte b3 = InputBytes[i + 1];
-                            if (b3 == '{')
+                            byte nextByte = InputBytes[i + 1];
+                            if (nextByte == '{')
                             {
-                                b3 = InputBytes[i + 2];
+                                nextByte = InputBytes[i + 2];
                                 i += 2;
                             }
-                            switch (b3)
+                            switch (nextByte)
                             {
                                 case ISCP_0x81:
                                 case HSM_ESCAPE_CHAR:
                                     returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
                                     break;
                                 default:
-                                    returnstring += ProcessSpecialChar(b3);
+                                    returnstring += ProcessSpecialChar(nextByte);
                                     break;
                             }
                             i++;
@@ -193,14 +191,14 @@ namespace SmartWedgeLite
                     case ISCP_0x8D:
                         if (InputBytes.Length > i + 1)
                         {
-                            byte b2 = InputBytes[i + 1];
-                            if (b2 != ISCP_0x8D)
+                            byte nextByte = InputBytes[i + 1];
+                            if (nextByte != ISCP_0x8D)
                             {
-                                while (b2 != ISCP_0x8D && InputBytes.Length > i)
+                                while (nextByte != ISCP_0x8D && InputBytes.Length > i)
                                 {
-                                    returnstring += ProcessSpecialChar(b2);
+                                    returnstring += ProcessSpecialChar(nextByte);
                                     i++;
-                                    b2 = InputBytes.Length > i + 1 ? InputBytes[i + 1] : ISCP_0x8D;
+                                    nextByte = InputBytes.Length > i + 1 ? InputBytes[i + 1] : ISCP_0x8D;
                                 }
                             }
                             else
@@ -215,13 +213,13 @@ namespace SmartWedgeLite
                     case ISCP_0x8F:
                         if (InputBytes.Length > i + 1)
                         {
-                            byte b5 = InputBytes[i + 1];
-                            if (b5 != HSM_ESCAPE_CHAR)
+                            byte nextByte = InputBytes[i + 1];
+                            if (nextByte != HSM_ESCAPE_CHAR)
                             {
-                                while (b5 != HSM_ESCAPE_CHAR && InputBytes.Length > i + 2)
+                                while (nextByte != HSM_ESCAPE_CHAR && InputBytes.Length > i + 2)
                                 {
                                     i++;
-                                    b5 = InputBytes[i + 1];
+                                    nextByte = InputBytes[i + 1];
                                 }
                             }
                             else
@@ -235,8 +233,8 @@ namespace SmartWedgeLite
                     case ISCP_0x90:
                         if (InputBytes.Length > i + 1)
                         {
-                            byte b4 = InputBytes[i + 1];
-                            if (b4 == ISCP_0x00)
+                            byte nextByte = InputBytes[i + 1];
+                            if (nextByte == ISCP_0x00)
                             {
                                 returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
                                 i++;
@@ -248,20 +246,20 @@ namespace SmartWedgeLite
                     case HSM_ESCAPE_CHAR:
                         if (InputBytes.Length > i + 1)
                         {
-                            byte b6 = InputBytes[i + 1];
-                            if (b6 == '{')
+                            byte nextByte = InputBytes[i + 1];
+                            if (nextByte == '{')
                             {
-                                b6 = InputBytes[i + 2];
+                                nextByte = InputBytes[i + 2];
                                 i += 2;
                             }
-                            switch (b6)
+                            switch (nextByte)
                             {
                                 case ISCP_0x81:
                                 case HSM_ESCAPE_CHAR:
                                     returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
                                     break;
                                 default:
-                                    returnstring += ProcessSpecialChar(b6);
+                                    returnstring += ProcessSpecialChar(nextByte);
                                     break;
                             }
                             i++;
@@ -348,13 +346,13 @@ namespace SmartWedgeLite
                             if (spec.IndexOf(MOD_ALT) > -1)
                             {
                                 Modifiers.AltChange();
-                                spec = spec.Replace("%", "");
+                                spec = spec.Replace(MOD_ALT, "");
                             }
 
                             if (spec.IndexOf(MOD_SHIFT) > -1)
                             {
                                 Modifiers.ShiftChange();
-                                spec = spec.Replace("+", "");
+                                spec = spec.Replace(MOD_SHIFT, "");
                             }
 
                             // Table entries that are empty emit only the held modifier prefix.
