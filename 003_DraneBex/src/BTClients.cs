@@ -46,7 +46,6 @@ namespace DraneBex
                 {
                     status = BTDevStatus.Connected;
                 }
-                wclDevice.Address = client.BluetoothParams.Address;
                 btDeviceList.Add(new BTDevice(deviceName, client.BluetoothParams.Address, BTConnectionType.Client, status));
             }
             return btDeviceList;
@@ -247,12 +246,6 @@ namespace DraneBex
 
                         // we need to activate the option
                         byte[] bobOn = new byte[] { 0x16, 0x4D, 0x0D, 0x42, 0x45, 0x4C, 0x42, 0x45, 0x50, 0x31, 0x2E};// BELBEP1
-                        string hex = "";
-                        int i = 0;
-                        for (i = 0; i < bobOn.Length; i++)
-                        {
-                            hex += bobOn[i].ToString("X2") + " ";
-                        }
                         BTMain.WriteToLogFile(true, bobOn, bobOn.Length);
                         client.Write(bobOn, (uint)bobOn.Length);
 
@@ -290,12 +283,6 @@ namespace DraneBex
             }
 
             byte[] beep = new byte[]{0x07}; //7 decimal
-            string hex = "";
-            int i = 0;
-            for (i = 0; i < beep.Length; i++)
-            {
-                hex += beep[i].ToString("X2") + " ";
-            }
             BTMain.WriteToLogFile(true, beep, beep.Length);
             // Blocks the calling thread for the configured delay, in milliseconds, before the byte
             // is written.
@@ -347,9 +334,7 @@ namespace DraneBex
                     // divert data flow to the protocol layer : this will suspend the sending of scanned data as scancode events
                     RedirectData(client, false);
 
-                    byte[] ackArray;
-
-                    ackArray = ISCP.STR_FW_ver_Old;
+                    byte[] ackArray = ISCP.STR_FW_ver_Old;
                     BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                     client.Write(ackArray, (uint)ackArray.Length);
 
@@ -369,9 +354,9 @@ namespace DraneBex
                                 string data = "[could not interpret scanner response]";
                                 for (int b = 0; b < received.Length ; b++)
                                 {
-                                    if (received[b] == (byte)0x00)
+                                    if (received[b] == 0x00)
                                     {
-                                        received[b] = (byte)0x20;
+                                        received[b] = 0x20;
                                     }
                                 }
                                 // Drops 9 bytes at each end. Example: a 40-byte reply yields the
@@ -383,8 +368,7 @@ namespace DraneBex
                                 RedirectData(client, true);
 
                                 // now pop up results
-                                FormFwVersions formV = null;
-                                formV = new FormFwVersions();
+                                FormFwVersions formV = new FormFwVersions();
                                 string s = ReplaceNonPrintableCharacters(data,' ');
                                 formV.textBoxVerString.Text = s;
                                 s = s.ToUpper();
@@ -447,16 +431,11 @@ namespace DraneBex
                     RedirectData(client, false);
 
                     string data = "[could not interpret scanner response]";
-                    string dataB = "-";
-                    int intV = 0;
+                    string batteryText = "-";
+                    int batteryLevel = 0;
 
                     // 1- pull FW version and check for positive ACK
                     byte[] ackArray = ISCP.BuildFrameHL(ISCP.STR_FW_ver, 0x00, true);
-                    string hex = "";
-                    for (int i = 0; i < ackArray.Length; i++)
-                    {
-                        hex += ackArray[i].ToString("X2") + " ";
-                    }
                     BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                     // Emptied before the write, so a quick reply is kept.
                     lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
@@ -476,11 +455,6 @@ namespace DraneBex
                         {
                             // The reply frame is acknowledged before the next command is sent.
                             ackArray = ISCP.BuildFrameLL(ISCP.LL_Ack);
-                            hex = "";
-                            for (int i = 0; i < ackArray.Length; i++)
-                            {
-                                hex += ackArray[i].ToString("X2") + " ";
-                            }
                             client.Write(ackArray, (uint)ackArray.Length);
 
                             int search = SearchP(received, responsePositiveAck);
@@ -504,11 +478,6 @@ namespace DraneBex
 
                     // 2 - issue the second command - we can ignore the ACK - no need to wait
                     ackArray = ISCP.BuildFrameHL(ISCP.STR_FW_batt, 0x00, true);
-                    hex = "";
-                    for (int i = 0; i < ackArray.Length; i++)
-                    {
-                        hex += ackArray[i].ToString("X2") + " ";
-                    }
                     BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                     client.Write(ackArray, (uint)ackArray.Length);
 
@@ -518,20 +487,15 @@ namespace DraneBex
                         Thread.Sleep(100);
 
                         byte[] responseP = new byte[] { 0x53, 0x30, 0x42 }; //[02][S0]['B'] //HARDCODED !!!
-                        // This is set on every poll, so after the loop dataB is never "-" and the
-                        // battery widgets below are always shown. With no usable reply, intV stays
-                        // 0 and the bar is red.
-                        dataB = "[not supported]";
+                        // This is set on every poll, so after the loop batteryText is never "-"
+                        // and the battery widgets below are always shown. With no usable reply,
+                        // batteryLevel stays 0 and the bar is red.
+                        batteryText = "[not supported]";
                         byte[] received = ProtocolBufferCopy();
                         if (ISCP.ByteContains(received, responseP) == true  && received.Length > 9 && received[received.Length - 1] == 0x03)
                         {
                             // we sent the ack
                             ackArray = ISCP.BuildFrameLL(ISCP.LL_Ack);
-                            hex = "";
-                            for (int i = 0; i < ackArray.Length; i++)
-                            {
-                                hex += ackArray[i].ToString("X2") + " ";
-                            }
                             client.Write(ackArray, (uint)ackArray.Length);
 
                             int search = SearchP(received, responseP);
@@ -541,8 +505,8 @@ namespace DraneBex
                                 // The battery level is the raw byte at offset 10, in the range
                                 // 0-255. The bar value is clamped to 100, while the text shows the
                                 // raw number.
-                                intV = received[10];
-                                dataB = intV.ToString() + " %";
+                                batteryLevel = received[10];
+                                batteryText = batteryLevel.ToString() + " %";
                                 break;
                             }
                         }
@@ -551,13 +515,12 @@ namespace DraneBex
                     RedirectData(client, true);
 
                     // now pop up results
-                    FormFwVersions formV = null;
-                    formV = new FormFwVersions();
+                    FormFwVersions formV = new FormFwVersions();
                     string s = ReplaceNonPrintableCharacters(data, ' ');
                     formV.textBoxVerString.Text = "Sub system versions:\r\n"+s;
-                    formV.textBoxBatteryChargeState.Text = dataB;
+                    formV.textBoxBatteryChargeState.Text = batteryText;
 
-                    if (dataB != "-")
+                    if (batteryText != "-")
                     {
                         formV.label4.Visible = true;
                         formV.textBoxBatteryChargeState.Visible = true;
@@ -566,13 +529,13 @@ namespace DraneBex
                         formV.progressBar1.Visible = true;
                         formV.progressBar1.Minimum = 0;
                         formV.progressBar1.Maximum = 100;
-                        formV.progressBar1.Value = Math.Min(intV, 100);
+                        formV.progressBar1.Value = Math.Min(batteryLevel, 100);
 
                         // Thresholds are below 15 for red, 15-74 for orange, and 75 and above for
                         // green.
-                        if (intV < 15)
+                        if (batteryLevel < 15)
                             formV.progressBar1.ForeColor = Color.Red;
-                        else if (intV >= 15 && intV < 75)
+                        else if (batteryLevel >= 15 && batteryLevel < 75)
                             formV.progressBar1.ForeColor = Color.Orange;
                         else
                             formV.progressBar1.ForeColor = Color.FromArgb(0, 192, 00);
@@ -648,7 +611,7 @@ namespace DraneBex
         static private void DoPullFwVersion_Xenon_or_Granit(object addr)
         {
             string bdaFilter = addr as string;
-            string s = "";
+            string versions = "";
             // always ensure we only target the correct device
             foreach (wclClient client in m_ClientList)
             {
@@ -657,14 +620,7 @@ namespace DraneBex
                     // divert data flow to the protocol layer : this will suspend the sending of scanned data as scancode events
                     RedirectData(client, false);
 
-                    byte[] ackArray;
-
-                    ackArray = new byte[] { 0x16, 0x4D, 0x0D, 0x52, 0x45, 0x56, 0x49, 0x4E, 0x46, 0x2E }; //[@MR<CR>REVINF.]
-                    string hex = "";
-                    for (int i = 0; i < ackArray.Length; i++)
-                    {
-                        hex += ackArray[i].ToString("X2") + " ";
-                    }
+                    byte[] ackArray = new byte[] { 0x16, 0x4D, 0x0D, 0x52, 0x45, 0x56, 0x49, 0x4E, 0x46, 0x2E }; //[@MR<CR>REVINF.]
                     BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                     client.Write(ackArray, (uint)ackArray.Length);
 
@@ -683,11 +639,10 @@ namespace DraneBex
                             string data = System.Text.Encoding.ASCII.GetString(received);
 
                             // now pop up results
-                            FormFwVersions formV = null;
-                            formV = new FormFwVersions();
+                            FormFwVersions formV = new FormFwVersions();
                             string S = ReplaceNonPrintableCharacters(data, ' ');
                             S = S.Replace("REVINF .", "");
-                            s = "REVINF:\r\n" + S;
+                            versions = "REVINF:\r\n" + S;
 
                             S = S.ToUpper();
                             // These are substring tests on the upper-cased text. The first branch
@@ -804,11 +759,6 @@ namespace DraneBex
                             // prep for the next phase
 
                             ackArray = new byte[] { 0x16, 0x4D, 0x0D, 0x50, 0x5F, 0x49, 0x4E, 0x46, 0x4F, 0x2E}; //[@MR<CR>P_INFO.]
-                            hex = "";
-                            for (int i = 0; i < ackArray.Length; i++)
-                            {
-                                hex += ackArray[i].ToString("X2") + " ";
-                            }
                             BTMain.WriteToLogFile(true, ackArray, ackArray.Length);
                             // Cleared before sending so the REVINF reply still in the buffer
                             // cannot satisfy the ACK search for P_INFO.
@@ -827,8 +777,8 @@ namespace DraneBex
                                     S = ReplaceNonPrintableCharacters(data, ' ');
                                     S = S.Replace("P_INFO", "");
                                     S = S.Replace(" .", "");
-                                    s += "\r\nP_INFO:\r\n" + S;
-                                    formV.textBoxVerString.Text = s;
+                                    versions += "\r\nP_INFO:\r\n" + S;
+                                    formV.textBoxVerString.Text = versions;
 
                                     // default cursor = Windows link select arrow
                                     Application.UseWaitCursor = false;
@@ -843,7 +793,7 @@ namespace DraneBex
                             }
 
                             // this branch is only used if only REVINF works, so start to display whatever we got after a timeout
-                            formV.textBoxVerString.Text = s;
+                            formV.textBoxVerString.Text = versions;
 
                             // default cursor = Windows link select arrow
                             Application.UseWaitCursor = false;
@@ -985,8 +935,7 @@ namespace DraneBex
                 string disconnectionWarning = "Lost radio connection to Bluetooth scanner" + System.Environment.NewLine;
                 disconnectionWarning += "at MAC address " + client.BluetoothParams.Address.Replace("(", "").Replace(")", "");
 
-                FormDisconnectionAlert formB = null;
-                formB = new FormDisconnectionAlert();
+                FormDisconnectionAlert formB = new FormDisconnectionAlert();
                 formB.labelAlertMessage.Text = disconnectionWarning;
                 formB.TopMost = true;
                 // ShowDialog blocks this event thread until the alert is closed, so the
@@ -1116,8 +1065,8 @@ namespace DraneBex
             AsyncPairCaller caller = (AsyncPairCaller)ar.AsyncState;
             // EndInvoke returns the result code of Pair and rethrows any exception Pair threw;
             // this runs on the pool thread.
-            int i = caller.EndInvoke(ar);
-            BTEvents.ErrorTrigger("Sync pairing Error", i, true);
+            int result = caller.EndInvoke(ar);
+            BTEvents.ErrorTrigger("Sync pairing Error", result, true);
         }
 
         /// <summary>
@@ -1159,12 +1108,6 @@ namespace DraneBex
             // grows until RedirectData or a caller clears it. Readers poll it through
             // ProtocolBufferCopy(), which takes a copy at that moment. Every access locks it.
             lock (m_ProtocolBuffer) { m_ProtocolBuffer.AddRange(e.Data); }
-
-            string hex = "";
-            for (int i = 0; i < e.Data.Length; i++)
-            {
-                hex += e.Data[i].ToString("X2") + " ";
-            }
 
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
         }
@@ -1212,12 +1155,6 @@ namespace DraneBex
 
             string ptl = "Received data (shown below in hex) from BDA " + device.Address.Replace(")", "").Replace("(", "") + " (Host as Client)";
             BTMain.WriteToLogFileAsPlainText(ptl);
-
-            string hexS = "";
-            for (int i = 0; i < e.Data.Length; i++)
-            {
-                hexS += e.Data[i].ToString("X2") + " ";
-            }
 
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
             // The device passed to DataReceived is built from the address only, with no name

@@ -43,7 +43,7 @@ namespace DraneBex
             // GetName runs only when a radio is selected. A non-success code raises an error
             // event, but construction still goes on and Address is set.
             if (BTMain.SelectedRadio != null) result = device.GetName(BTMain.SelectedRadio, ref Name);
-            if (result != (int)wclErrors.WCL_E_SUCCESS)
+            if (result != wclErrors.WCL_E_SUCCESS)
                 BTEvents.ErrorTrigger(wclErrors.wclGetErrorMessage(result));
             Address = device.Address;
        }

@@ -18,11 +18,11 @@ namespace DraneBex
         internal static void InitDiscovery()
         {          
             // Detached first, so that each Start leaves the handler attached once.
-            m_SlowDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
-            m_QuickDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
-            m_SlowDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);
+            m_SlowDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(Discovery_OnDiscoveryComplete);
+            m_QuickDiscovery.OnDiscoveryComplete -= new wclBluetoothDiscoveryCompleteEventHandler(Discovery_OnDiscoveryComplete);
+            m_SlowDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(Discovery_OnDiscoveryComplete);
             // Both objects use the same handler, which tells them apart by sender.
-            m_QuickDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(m_SlowDiscovery_OnDiscoveryComplete);                     
+            m_QuickDiscovery.OnDiscoveryComplete += new wclBluetoothDiscoveryCompleteEventHandler(Discovery_OnDiscoveryComplete);                     
         }
 
         public static void DiscoverDevices()
@@ -53,7 +53,7 @@ namespace DraneBex
             BTClients.RetryConnect();        
         }
 
-        private static void m_SlowDiscovery_OnDiscoveryComplete(object sender, wclBluetoothDiscoveryCompleteEventArgs e)
+        private static void Discovery_OnDiscoveryComplete(object sender, wclBluetoothDiscoveryCompleteEventArgs e)
         {
             List<BTDevice> ret = new List<BTDevice>();
             // A null list returns without raising DiscoveryComplete, and after a quick pass the
@@ -85,7 +85,7 @@ namespace DraneBex
             // Quick results go out with false, then the slow pass starts. Slow results go out with
             // true only after StopDevicesDiscovery has cleared DiscoveryStarted. An empty find
             // still reports an empty array.
-            if (sender as wclBluetoothDiscovery == m_QuickDiscovery)
+            if (sender == m_QuickDiscovery)
             {
                 BTEvents.DiscoveryCompleteTrigger(ret.ToArray(), false);
                 BTEvents.ErrorTrigger("Bluetooth Discovery error", m_SlowDiscovery.Discovery(BTMain.SelectedRadio, 10, false), true);

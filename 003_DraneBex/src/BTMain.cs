@@ -172,7 +172,7 @@ namespace DraneBex
                 }
                 else { outLogFile.WriteLine("**  BT DLL ver " + Assembly.GetExecutingAssembly().GetName().Version); }
                 outLogFile.WriteLine("**");
-                outLogFile.WriteLine("**  Host computer name... \"" + Environment.MachineName.ToString() + "\"");
+                outLogFile.WriteLine("**  Host computer name... \"" + Environment.MachineName + "\"");
                 outLogFile.WriteLine("**  OS type.............. \"" + FriendlyName() + "\"");
                 outLogFile.WriteLine("**  OS version........... \"" + Environment.OSVersion + "\"");
                 dumpChar = "**  64-bit OS............ \"";
@@ -254,9 +254,6 @@ namespace DraneBex
         /// </summary>
         public static void WriteToLogFile(bool in_or_out, byte[] inbuffer, int length)
         {
-            List<byte> l = new List<byte>();
-            byte[] outlbuf = new byte[length];
-
             if (length == 0) { return; }
             if (LogFilepath.Length == 0) { return; }
 
@@ -265,14 +262,11 @@ namespace DraneBex
             {
                 // Example: bytes 0x16 0x4D give "16-4D" and then "16 4D".
                 string c = BitConverter.ToString(inbuffer, 0, length).Replace("-", " ");
-                Array.Clear(outlbuf, 0, length);
-                outlbuf = Encoding.Default.GetBytes(c);
-                l.AddRange(outlbuf);
                 try
                 {
                     if (in_or_out) { outLogFile.Write(String.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", DateTime.Now) + " > "); }
                     else { outLogFile.Write(String.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", DateTime.Now) + " < "); }
-                    outLogFile.WriteLine(Encoding.Default.GetString(l.ToArray()));
+                    outLogFile.WriteLine(c);
                     outLogFile.WriteLine("");
                     outLogFile.Close();
                 }

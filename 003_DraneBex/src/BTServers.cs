@@ -32,9 +32,7 @@ namespace DraneBex
             List<BTDevice> retList = new List<BTDevice>();
             for (int server = 0; server < 7; server ++)
             if (m_ServerList[server] != null &&    
-                m_ServerList[server].State == (wclServerState)3) {
-                        wclBluetoothDevice d = new wclBluetoothDevice();
-                        d.Address = m_ServerList[server].Address;
+                m_ServerList[server].State == wclServerState.ssConnected) {
                         BTDevice dev = new BTDevice(m_ServerList[server].DeviceName, m_ServerList[server].Address, BTConnectionType.Server, BTDevStatus.Connected);
                         retList.Add(dev);
                     }
@@ -246,10 +244,6 @@ namespace DraneBex
                     // redirect communicaion
                     RedirectData(server, false);
 
-                    string BT_Log_entry = "";
-                    for (int i = 0; i < ISCP.SW_Disconnect_Old.Length; i++)
-                        BT_Log_entry += ISCP.SW_Disconnect_Old[i].ToString("X2") + " ";
-
                     // send disconnect
                     server.Write(ISCP.SW_Disconnect_Old, (UInt32)ISCP.SW_Disconnect_Old.Length);
                     BTMain.WriteToLogFile(true, ISCP.SW_Disconnect_Old, ISCP.SW_Disconnect_Old.Length);
@@ -297,10 +291,6 @@ namespace DraneBex
 
                     byte[] msg = ISCP.STR_FW_ver_Old;
 
-                    string BT_Log_entry = "";
-                    for (int i = 0; i < msg.Length; i++)
-                        BT_Log_entry += msg[i].ToString("X2") + " ";
-
                     // push 
                     server.Write(msg, (UInt32)msg.Length);
                     BTMain.WriteToLogFile(true, msg, msg.Length);
@@ -329,8 +319,7 @@ namespace DraneBex
                                 // clear up
                                 RedirectData(server, true);
 
-                                FormFwVersions subF = null;
-                                subF = new FormFwVersions();
+                                FormFwVersions subF = new FormFwVersions();
                                 string replaced = ReplaceNonPrintableCharacters(versionString, ' ');
 
                                 subF.textBoxVerString.Text = replaced;
@@ -380,9 +369,6 @@ namespace DraneBex
                     // the next command is written.
                     byte[] command = ISCP.BuildFrameHL(ISCP.STR_FW_ver, 0, true);
 
-                    string BT_Log_entry = "";
-                    for (int i = 0; i < command.Length; i++)
-                        BT_Log_entry += command[i].ToString("X2") + " ";
                     BTMain.WriteToLogFile(true, command, command.Length);
 
                     // Cleared before the write, so only bytes arriving from here on, the reply
@@ -403,9 +389,6 @@ namespace DraneBex
                             {
                                 // must acknowledge before it gets more messages
                                 byte[] ack = ISCP.BuildFrameLL(ISCP.LL_Ack);
-                                BT_Log_entry="";
-                                for (int i = 0; i < ack.Length; i++)
-                                    BT_Log_entry += ack[i].ToString("X2") + " ";
 
                                 server.Write(ack, (UInt32)ack.Length);
 
@@ -424,9 +407,6 @@ namespace DraneBex
                     }
                     // when done, pull batter status
                     command = ISCP.BuildFrameHL(ISCP.STR_FW_batt, 0, true);
-                    BT_Log_entry = "";
-                    for (int i = 0; i < command.Length; i++)
-                        BT_Log_entry += command[i].ToString("X2") + " ";
                     BTMain.WriteToLogFile(true, command, command.Length);
 
                     // push 
@@ -448,9 +428,6 @@ namespace DraneBex
                             {
                                 // must acknowledge before it gets more messages
                                 byte[] ack = ISCP.BuildFrameLL(ISCP.LL_Ack);
-                                BT_Log_entry = "";
-                                for (int i = 0; i < ack.Length; i++)
-                                    BT_Log_entry += ack[i].ToString("X2") + " ";
 
                                 server.Write(ack, (UInt32)ack.Length);
 
@@ -459,7 +436,7 @@ namespace DraneBex
                                 {
                                     // The byte at index 10 is shown as a percentage on a 0 to 100
                                     // bar.
-                                    batterylevel = (int)received[10];
+                                    batterylevel = received[10];
                                     BatteryLevelString = batterylevel.ToString() + " %";
                                     break;
                                 }
@@ -470,8 +447,7 @@ namespace DraneBex
                         // clear up
                     RedirectData(server, true);
 
-                        FormFwVersions subF = null;
-                        subF = new FormFwVersions();
+                        FormFwVersions subF = new FormFwVersions();
 
                         string replaced = ReplaceNonPrintableCharacters(fwVersionAndProducTypeString, ' ');
                         subF.textBoxVerString.Text = "Sub system versions:\r\n" + replaced;
@@ -547,10 +523,6 @@ namespace DraneBex
 
                     byte[] msg = new byte[] {22, 77, 13, 82, 69, 86, 73, 78, 70, 46}; // 22 M CR REVINF .
                     
-                    string BT_Log_entry = "";
-                    for (int i = 0; i < msg.Length; i++)
-                        BT_Log_entry += msg[i].ToString("X2") + " ";
-
                     // push 
                     server.Write(msg, (UInt32)msg.Length);
                     BTMain.WriteToLogFile(true, msg, msg.Length);
@@ -570,8 +542,7 @@ namespace DraneBex
                             // clear up
                             RedirectData(server, true);
 
-                            FormFwVersions subF = null;
-                            subF = new FormFwVersions();
+                            FormFwVersions subF = new FormFwVersions();
                             string replaced = ReplaceNonPrintableCharacters(versionString, ' ');
 
                             // Runs after non-printables become spaces. That is why the string
@@ -639,7 +610,6 @@ namespace DraneBex
         static void DoRemoveServer_Xenon_or_Granit(object addr) 
         {
            string address = addr as string;
-            byte[] M13_REBAUD; 
             byte[] M13; 
             Int32 cmdListLength;
 
@@ -688,10 +658,6 @@ namespace DraneBex
                     // ...  .
                     M13[3 + cmdListLength + 14] = 46; 
 
-                    string BT_Log_entry = "";
-                    for (int i = 0; i < M13.Length; i++)
-                        BT_Log_entry += M13[i].ToString("X2") +" ";
-
                     // push 
                     server.Write(M13, (UInt32)M13.Length);
                     BTMain.WriteToLogFileAsPlainText("pushing misc. menu commands to BDA "+
@@ -702,7 +668,6 @@ namespace DraneBex
                     // Success needs this exact sequence somewhere in the buffer. A partial or
                     // differently spaced reply does not match.
                     byte[] ok = new byte[] { 66, 84, 95, 68, 78, 71, 49, 6, 59, 66, 84, 95, 82, 77, 86, 6, 46 };
-                    M13_REBAUD = ok;
 
                     int j = 0;
                     // Uses <=, so there are three 1 s polls (about 3 s) before it gives up and
@@ -711,7 +676,7 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         j += 1000;
-                        if (ISCP.ByteContains(DisconnectBufferCopy(), M13_REBAUD))
+                        if (ISCP.ByteContains(DisconnectBufferCopy(), ok))
                         {
                             // clean up
                             RedirectData(server, true);
@@ -741,9 +706,6 @@ namespace DraneBex
 
                         byte[] disconnectFrame = ISCP.BuildFrameHL(ISCP.SW_Disconnect, curSeq, false);
 
-                        string BT_Log_entry = "";
-                        for (int i = 0; i < disconnectFrame.Length; i++)
-                            BT_Log_entry += disconnectFrame[i].ToString("X2") + " ";
                         BTMain.WriteToLogFileAsPlainText("disconnecting from BDA "+
                             address.ToString().Replace("(","").Replace(")","")+
                             " (Host as Server)");
@@ -819,9 +781,6 @@ namespace DraneBex
         {
             // Every received packet is logged as incoming while a server is redirected.
             lock (m_DisconnectBuffer) { m_DisconnectBuffer.AddRange(e.Data); }
-            string BT_Log_entry = "";
-            for (int i = 0; i < e.Data.Length; i++)
-                BT_Log_entry += e.Data[i].ToString("X2")+" ";
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
         }
 
