@@ -118,7 +118,7 @@ namespace DraneBex
         {
             // The null check runs even with no handler, so an unanswered request always yields
             // "0000". With several handlers, the last one to write pincode wins.
-            if (OnPinRequestEvent != null) OnPinRequestEvent(sender, ref pincode); if (pincode == null) pincode = "0000";
+            if (OnPinRequestEvent != null) OnPinRequestEvent(sender, ref pincode); if (pincode == null) pincode = BTAuthenticator.DEFAULT_PIN;
 
         }
 

@@ -23,7 +23,7 @@ namespace DraneBex
         /// nothing separates bytes by address, so two exchanges running at once would share it.
         /// It is filled on the data event thread and read on the workers': every access locks it.
         /// </summary>
-        static List<byte> m_DisconnectBuffer = new List<byte>();
+        static List<byte> m_ProtocolBuffer = new List<byte>();
 
         #endregion
 
@@ -181,7 +181,7 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         j += 1000;
-                        byte[] received = DisconnectBufferCopy();
+                        byte[] received = ProtocolBufferCopy();
                         if (received.Length > 0 && !ISCP.ByteContains(received, nak))
                         {
                             // clean up
@@ -302,7 +302,7 @@ namespace DraneBex
                         Thread.Sleep(250);
                         j += 250;
                         byte[] STR_Ok = new byte[] { 83, 48, 196 };
-                        byte[] received = DisconnectBufferCopy();
+                        byte[] received = ProtocolBufferCopy();
                         if (ISCP.ByteContains(received, STR_Ok))
                             if (received[received.Length-1] == 3)
                             {
@@ -373,7 +373,7 @@ namespace DraneBex
 
                     // Cleared before the write, so only bytes arriving from here on, the reply
                     // among them, can satisfy the match.
-                    lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
+                    lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
                     // push 
                     server.Write(command, (UInt32)command.Length);
                         int j = 0;
@@ -383,7 +383,7 @@ namespace DraneBex
                             Thread.Sleep(100);
                             j += 100;
                             byte[] STR_Ok = new byte[]{83,48,196};
-                            byte[] received = DisconnectBufferCopy();
+                            byte[] received = ProtocolBufferCopy();
                             if (ISCP.ByteContains(received, STR_Ok) &&
                                 received[received.Length - 1] == 3)
                             {
@@ -401,7 +401,7 @@ namespace DraneBex
 
                                 // Cleared so the battery reply is matched on its own and not
                                 // against the version reply.
-                                lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
+                                lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
                                 break;
                             }
                     }
@@ -422,7 +422,7 @@ namespace DraneBex
                             // start value never survives it.
                             BatteryLevelString = "[not supported]";
 
-                            byte[] received = DisconnectBufferCopy();
+                            byte[] received = ProtocolBufferCopy();
                             if (ISCP.ByteContains(received, STR_Ok) && received.Length > 9 &&
                                 received[received.Length - 1] == 3)
                             {
@@ -534,7 +534,7 @@ namespace DraneBex
                         Thread.Sleep(1000);
                         j += 1000;
                         byte[] REVINF = new byte[] { 82, 69, 86, 73, 78, 70};
-                        byte[] received = DisconnectBufferCopy();
+                        byte[] received = ProtocolBufferCopy();
                         if (ISCP.ByteContains(received, REVINF))
                         {
                             string versionString = System.Text.Encoding.ASCII.GetString(received);
@@ -676,7 +676,7 @@ namespace DraneBex
                     {
                         Thread.Sleep(1000);
                         j += 1000;
-                        if (ISCP.ByteContains(DisconnectBufferCopy(), ok))
+                        if (ISCP.ByteContains(ProtocolBufferCopy(), ok))
                         {
                             // clean up
                             RedirectData(server, true);
@@ -724,7 +724,7 @@ namespace DraneBex
                             // either value of the last BuildFrameHL flag.
                             byte[] expectedResultHL = ISCP.BuildFrameHL(ISCP.Result_Ok,curSeq, true);
                             byte[] expectedResultLL = ISCP.BuildFrameHL(ISCP.Result_Ok, curSeq, false);
-                            byte[] received = DisconnectBufferCopy();
+                            byte[] received = ProtocolBufferCopy();
                             if (ISCP.ByteContains(received, expectedResultHL) ||
                                 ISCP.ByteContains(received, expectedResultLL))
                             {
@@ -764,23 +764,23 @@ namespace DraneBex
         /// </summary>
         static void RedirectData(wclServer server, bool tostandard)
         {
-            lock (m_DisconnectBuffer) { m_DisconnectBuffer.Clear(); }
+            lock (m_ProtocolBuffer) { m_ProtocolBuffer.Clear(); }
             if (tostandard)
             {
                 server.OnData += new wclDataEventHandler(wclServer_OnData);
-                server.OnData -= new wclDataEventHandler(DisconnectOnDataGesture);
+                server.OnData -= new wclDataEventHandler(ProtocolOnDataGesture);
             }
             else
             {
                 server.OnData -= new wclDataEventHandler(wclServer_OnData);
-                server.OnData += new wclDataEventHandler(DisconnectOnDataGesture);
+                server.OnData += new wclDataEventHandler(ProtocolOnDataGesture);
             }
         }
 
-        static void DisconnectOnDataGesture(object sender, wclDataEventArgs e)
+        static void ProtocolOnDataGesture(object sender, wclDataEventArgs e)
         {
             // Every received packet is logged as incoming while a server is redirected.
-            lock (m_DisconnectBuffer) { m_DisconnectBuffer.AddRange(e.Data); }
+            lock (m_ProtocolBuffer) { m_ProtocolBuffer.AddRange(e.Data); }
             BTMain.WriteToLogFile(false, e.Data, e.Data.Length);
         }
 
@@ -788,9 +788,9 @@ namespace DraneBex
         /// A copy of the shared buffer, taken under its lock while the data event thread may be
         /// filling it. Each poll reads one copy, so its tests and its reads agree.
         /// </summary>
-        static byte[] DisconnectBufferCopy()
+        static byte[] ProtocolBufferCopy()
         {
-            lock (m_DisconnectBuffer) { return m_DisconnectBuffer.ToArray(); }
+            lock (m_ProtocolBuffer) { return m_ProtocolBuffer.ToArray(); }
         }
 
         /// <summary>
