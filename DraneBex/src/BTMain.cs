@@ -1,6 +1,5 @@
 using System.Data;
 using System;
-using System.Text;
 using System.Reflection;
 using System.IO;
 using wclCommon;
