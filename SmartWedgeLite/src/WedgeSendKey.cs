@@ -160,11 +160,12 @@ namespace SmartWedgeLite
                 byte b = InputBytes[i];
                 switch (b)
                 {
-                    // A prefix byte followed by 0x81 or 0xFF emits that second byte literally. Any
-                    // other following byte is a key code. Both forms consume two bytes, so FF 01
-                    // becomes "{ENTER}". A key code that is a reserved character was wrapped as
-                    // "{c}" above: c is the key code, and the braces are consumed with it.
+                    // A prefix byte, 0x81 or 0xFF, followed by 0x81 or 0xFF emits that second byte
+                    // literally. Any other following byte is a key code. Both forms consume two
+                    // bytes, so FF 01 becomes "{ENTER}". A key code that is a reserved character was
+                    // wrapped as "{c}" above: c is the key code, and the braces are consumed with it.
                     case ISCP_0x81:
+                    case HSM_ESCAPE_CHAR:
                         if (InputBytes.Length > i + 1)
                         {
                             byte nextByte = InputBytes[i + 1];
@@ -239,30 +240,6 @@ namespace SmartWedgeLite
                                 returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
                                 i++;
                             }
-                        }
-                        continue;
-                    // Same rules as the 0x81 prefix, with 0x81 and 0xFF as the literal second
-                    // bytes.
-                    case HSM_ESCAPE_CHAR:
-                        if (InputBytes.Length > i + 1)
-                        {
-                            byte nextByte = InputBytes[i + 1];
-                            if (nextByte == '{')
-                            {
-                                nextByte = InputBytes[i + 2];
-                                i += 2;
-                            }
-                            switch (nextByte)
-                            {
-                                case ISCP_0x81:
-                                case HSM_ESCAPE_CHAR:
-                                    returnstring = returnstring + GetModifiers(escapeseq) + encoding.GetString(InputBytes, i + 1, 1);
-                                    break;
-                                default:
-                                    returnstring += ProcessSpecialChar(nextByte);
-                                    break;
-                            }
-                            i++;
                         }
                         continue;
                     case (byte)'{':
