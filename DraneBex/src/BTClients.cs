@@ -581,7 +581,7 @@ namespace DraneBex
         /// <param name="src"></param>
         /// <param name="pattern"></param>
         /// <returns></returns>
-        static int SearchP(byte[] src, byte[] pattern)
+        internal static int SearchP(byte[] src, byte[] pattern)
         {
             // This is the number of start positions where the whole pattern still fits. It is zero
             // or negative when the pattern is longer than src, so the loop is skipped and -1 is

@@ -73,17 +73,11 @@ namespace DraneBex
         }
 
         /// <summary>
-        /// True when pattern occurs in data as one run.
+        /// True when pattern occurs in data as one run, found by the clients' byte search.
         /// </summary>
         internal static bool ByteContains(byte[] data, byte[] pattern)
         {
-            for (int i = 0; i + pattern.Length <= data.Length; i++)
-            {
-                int j = 0;
-                while (j < pattern.Length && data[i + j] == pattern[j]) { j++; }
-                if (j == pattern.Length) { return true; }
-            }
-            return false;
+            return BTClients.SearchP(data, pattern) > -1;
         }
 
         #endregion
